@@ -1,6 +1,7 @@
 #!/bin/bash
 # Builds the demo and runs it as a user would, against the scale stand-in and without a scale.
 cd "$(dirname "$0")"
+set -o pipefail
 dotnet build -v q -nologo || exit 1
 passed=0 failed=0
 check() { if [ "$1" = 0 ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $2"; fi; }
