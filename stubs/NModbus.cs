@@ -47,19 +47,20 @@ namespace NModbus
         public ushort[] ReadHoldingRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
         {
             byte[] request = WithCrc(new byte[] { slaveAddress, 3, (byte)(startAddress >> 8), (byte)startAddress, (byte)(numberOfPoints >> 8), (byte)numberOfPoints });
+            port.ReadTimeout = Transport.ReadTimeout;
             for (int attempt = 0; ; attempt++)
             {
                 try
                 {
                     port.DiscardInBuffer();
-                    port.ReadTimeout = Transport.ReadTimeout;
                     Trace("TX", request);
                     port.Write(request, 0, request.Length);
                     byte[] head = Read(3);
-                    byte[] response = head.Concat(Read(head[1] == 0x83 ? 2 : head[2] + 2)).ToArray();
+                    bool exceptionReply = head[1] == 0x83;
+                    byte[] response = head.Concat(Read(exceptionReply ? 2 : head[2] + 2)).ToArray();
                     Trace("RX", response);
                     if (!WithCrc(response.Take(response.Length - 2).ToArray()).SequenceEqual(response)) throw new Exception("Modbus CRC error");
-                    if (head[1] == 0x83) throw new Exception($"Modbus exception code {head[2]}");
+                    if (exceptionReply) throw new Exception($"Modbus exception code {head[2]}");
                     return Enumerable.Range(0, head[2] / 2).Select(i => (ushort)(response[3 + 2 * i] << 8 | response[4 + 2 * i])).ToArray();
                 }
                 catch (TimeoutException) when (attempt < Transport.Retries)
